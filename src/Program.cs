@@ -107,9 +107,9 @@ namespace PLUSEmail
         {
             string body = string.Empty;
 
-            // CodeBase is a file URI, so the combined path is parsed back through Uri to get a
-            // local path; the template must sit beside the executable.
-            using (StreamReader reader = new StreamReader(new System.Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase), "EmailTemplate.htm")).LocalPath))
+            // CodeBase is a file URI, so it is parsed through Uri first to get a local path, and
+            // the directory is taken from that; the template must sit beside the executable.
+            using (StreamReader reader = new StreamReader(Path.Combine(Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "EmailTemplate.htm")))
             {
 
                 body = reader.ReadToEnd();
