@@ -32,9 +32,10 @@ namespace PLUSEmail
                 string Recipients = ConfigurationManager.AppSettings["Recipients"];
 
                 // Recipients is passed twice; only the last argument is used to build the To list.
-                SendHtmlFormattedEmail(Recipients, "Web-Flows reliability status report for " + currdate, EmailTemplate, Recipients);
-
-                LogInfo("Mail Is Sent to " + Recipients + " | ");
+                if (SendHtmlFormattedEmail(Recipients, "Web-Flows reliability status report for " + currdate, EmailTemplate, Recipients) == "OK")
+                {
+                    LogInfo("Mail Is Sent to " + Recipients + " | ");
+                }
             }
             else
             {
@@ -48,9 +49,10 @@ namespace PLUSEmail
 
                     string Recipients = ConfigurationManager.AppSettings["Recipients"];
 
-                    SendHtmlFormattedEmail(Recipients, "Web-Flows reliability status report for " + currdate, EmailTemplate, Recipients);
-
-                    LogInfo("Mail Is Sent to " + Recipients + " | ");
+                    if (SendHtmlFormattedEmail(Recipients, "Web-Flows reliability status report for " + currdate, EmailTemplate, Recipients) == "OK")
+                    {
+                        LogInfo("Mail Is Sent to " + Recipients + " | ");
+                    }
                 }
 
             }
@@ -175,8 +177,8 @@ namespace PLUSEmail
                 catch (Exception e)
                 {
                     LogInfo("SMTP error | " + e.Message);
-                    // Send failures are logged and returned as text, so the caller still logs
-                    // "Mail Is Sent" afterwards.
+                    // Send failures are logged and returned as text, so the caller logs
+                    // "Mail Is Sent" only after "OK".
                     return e.Message;
                 }
             }            
