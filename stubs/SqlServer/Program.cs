@@ -67,7 +67,7 @@ namespace SqlServerStub
                 }
 
                 MemoryStream reply = new MemoryStream();
-                BinaryWriter w = new BinaryWriter(reply, Encoding.Unicode);
+                BinaryWriter w = new BinaryWriter(reply);
 
                 if (type == 0x12)
                 {
