@@ -87,7 +87,8 @@ namespace SqlServerStub
                 else if (type == 0x01)
                 {
                     byte[] batch = payload.ToArray();
-                    RunBatch(w, db, Encoding.Unicode.GetString(batch, BitConverter.ToInt32(batch, 0), batch.Length - BitConverter.ToInt32(batch, 0)));
+                    int headers = BitConverter.ToInt32(batch, 0);
+                    RunBatch(w, db, Encoding.Unicode.GetString(batch, headers, batch.Length - headers));
                 }
 
                 Send(stream, reply.ToArray());
