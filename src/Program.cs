@@ -61,7 +61,7 @@ namespace PLUSEmail
         private static string AnalizeData()
         {
             string strIssues = "<tr><th> CR Name </th><th> WebFlow Version </th><th> Issue </th></tr>";
-            SqlConnection sql_cnn = new SqlConnection(ConfigurationManager.ConnectionStrings["connStr"].ConnectionString);
+            using SqlConnection sql_cnn = new SqlConnection(ConfigurationManager.ConnectionStrings["connStr"].ConnectionString);
             try
             {
                 sql_cnn.Open();
@@ -150,7 +150,7 @@ namespace PLUSEmail
                 }
 
 
-                SmtpClient smtp = new SmtpClient();
+                using SmtpClient smtp = new SmtpClient();
 
                 smtp.Host = ConfigurationManager.AppSettings["Host"];
                 smtp.EnableSsl = Convert.ToBoolean(ConfigurationManager.AppSettings["EnableSsl"]);
